@@ -212,7 +212,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                     {
                         if (Opts.enabledCompression && Opts.compressionSize.Width < image.Width && Opts.compressionSize.Height < image.Height)
                         {
-                            image.Resize(Opts.compressionSize.Width, Opts.compressionSize.Height);
+                            image.Resize((uint)Opts.compressionSize.Width, (uint)Opts.compressionSize.Height);
                         }
 
                         image.Write(filePath);
@@ -225,7 +225,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         //缩略图需另存
                         if (Opts.enabledThumb && Opts.thumbSize.Width < image.Width && Opts.thumbSize.Height < image.Height)
                         {
-                            image.Resize(Opts.thumbSize.Width, Opts.thumbSize.Height);
+                            image.Resize((uint)Opts.thumbSize.Width, (uint)Opts.thumbSize.Height);
                             var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
                             image.Write(thumbFileName);
 
@@ -391,13 +391,13 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         {
                             if (Opts.enabledCut)
                             {
-                                USize scaleSize = new USize(image.Width, image.Height).GetScaleSizeBeforeCrop(Opts.compressionSize);
-                                image.Resize(scaleSize.Width, scaleSize.Height);
-                                image.Crop(Opts.compressionSize.Width, Opts.compressionSize.Height, Gravity.Center);
+                                USize scaleSize = new USize((int)image.Width, (int)image.Height).GetScaleSizeBeforeCrop(Opts.compressionSize);
+                                image.Resize((uint)scaleSize.Width, (uint)scaleSize.Height);
+                                image.Crop((uint)Opts.compressionSize.Width, (uint)Opts.compressionSize.Height, Gravity.Center);
                             }
                             else
                             {
-                                image.Resize(Opts.compressionSize.Width, Opts.compressionSize.Height);
+                                image.Resize((uint)Opts.compressionSize.Width, (uint)Opts.compressionSize.Height);
                             }
                         }                        
 
@@ -413,13 +413,13 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         {
                             if (Opts.enabledCut)
                             {
-                                USize scaleSize = new USize(image.Width, image.Height).GetScaleSizeBeforeCrop(Opts.thumbSize);
-                                image.Resize(scaleSize.Width, scaleSize.Height);
-                                image.Crop(Opts.thumbSize.Width, Opts.thumbSize.Height, Gravity.Center);
+                                USize scaleSize = new USize((int)image.Width, (int)image.Height).GetScaleSizeBeforeCrop(Opts.thumbSize);
+                                image.Resize((uint)scaleSize.Width, (uint)scaleSize.Height);
+                                image.Crop((uint)Opts.thumbSize.Width, (uint)Opts.thumbSize.Height, Gravity.Center);
                             }
                             else
                             {
-                                image.Resize(Opts.thumbSize.Width, Opts.thumbSize.Height);
+                                image.Resize((uint)Opts.thumbSize.Width, (uint)Opts.thumbSize.Height);
                             }
 
                             var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
