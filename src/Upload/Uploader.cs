@@ -176,7 +176,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             };
             try
             {
-                if (!VerifyFileExt(File))
+                if (Opts.extMode != UploaderOptions.ExtMode.all && !VerifyFileExt(File))
                 {
                     result.ErrMessage = "文件格式不被支持";
                     return result;
@@ -380,7 +380,10 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
 
                 if (provider == 1)
                 {
-                    using (var image = new MagickImage(section.Body))
+                    //请求正文不允许同步读取, 先异步读入内存
+                    var body = new MemoryStream();
+                    await section.Body.CopyToAsync(body);
+                    using (var image = new MagickImage(body.ToArray()))
                     {
                         if (!VerifyFileSize(section))
                         {
@@ -394,6 +397,8 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                                 USize scaleSize = new USize((int)image.Width, (int)image.Height).GetScaleSizeBeforeCrop(Opts.compressionSize);
                                 image.Resize((uint)scaleSize.Width, (uint)scaleSize.Height);
                                 image.Crop((uint)Opts.compressionSize.Width, (uint)Opts.compressionSize.Height, Gravity.Center);
+                                //重置画布偏移, 否则缩略图的裁剪会落在旧画布上, 尺寸小于 thumbSize
+                                image.ResetPage();
                             }
                             else
                             {
