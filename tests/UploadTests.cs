@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -122,6 +124,43 @@ namespace Tests
             var url = answer.GetProperty("url").GetString();
             Assert.StartsWith("/UploadFiles/Kindeditor/image/", url);
             Assert.Equal((720u, 648u), SizeOf(PathOf(url)));
+        }
+
+        [Fact]
+        public async Task KindeditorFilesManagerListsUploads()
+        {
+            var urls = new List<string>();
+            foreach (var size in new[] { 100, 400, 200, 300 })
+            {
+                var answer = await PostAsync("/Upload/KindeditorPost?dir=image", Form(("photo.png", "image/png", Png(size, size))));
+                urls.Add(answer.GetProperty("url").GetString());
+            }
+            var month = urls[0].Split('/')[4];
+
+            async Task<JsonElement> ListAsync(string query)
+            {
+                var json = await app.Client.GetStringAsync("/Upload/KindeditorFilesManager?" + query);
+                return JsonDocument.Parse(json).RootElement;
+            }
+
+            var top = await ListAsync("dir=image");
+            Assert.Equal("/UploadFiles/Kindeditor/image/", top.GetProperty("current_url").GetString());
+            var folder = top.GetProperty("file_list").EnumerateArray().Single(f => f.GetProperty("filename").GetString() == month);
+            Assert.True(folder.GetProperty("is_dir").GetBoolean());
+            Assert.True(folder.GetProperty("has_file").GetBoolean());
+
+            var listing = await ListAsync("dir=image&order=size&path=" + month + "/");
+            var currentUrl = listing.GetProperty("current_url").GetString();
+            var files = listing.GetProperty("file_list").EnumerateArray().ToList();
+            Assert.All(files, f => Assert.True(f.GetProperty("is_photo").GetBoolean()));
+            Assert.Subset(files.Select(f => currentUrl + f.GetProperty("filename").GetString()).ToHashSet(), urls.ToHashSet());
+            var sizes = files.Select(f => long.Parse(f.GetProperty("filesize").GetString())).ToList();
+            Assert.Equal(sizes.OrderBy(size => size), sizes);
+
+            Assert.Equal("目录名无效", (await ListAsync("dir=other")).GetProperty("message").GetString());
+            Assert.Equal("无效路径", (await ListAsync("dir=image&path=../")).GetProperty("message").GetString());
+            Assert.Equal("无效路径", (await ListAsync("dir=image&path=" + month)).GetProperty("message").GetString());
+            Assert.Equal("目录不存在", (await ListAsync("dir=image&path=missing/")).GetProperty("message").GetString());
         }
 
         private static IFormFile FormFile(string name, string type, byte[] data)

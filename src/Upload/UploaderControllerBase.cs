@@ -236,7 +236,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             string path = "",
             string order = "name")
         {
-            //根目录路径，可以指定绝对路径，比如 d:/UploadFiles/
+            //根目录路径, 网站根目录下的路径, 同 KindeditorPost 默认的 root
             String rootPath = "/UploadFiles/Kindeditor/";
 
             String[] dirList = "image,flash,media,file".Split(',');
@@ -263,7 +263,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             }
 
             // 目录
-            string folder = GetFileFolderName(rootPath, dir);
+            string folder = GetFileFolderName(host.WebRootPath + rootPath, dir);
             if (!Directory.Exists(folder))
             {
                 Directory.CreateDirectory(folder);
@@ -272,14 +272,14 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             if (String.IsNullOrEmpty(path))
             {
                 currentPath = folder;
-                currentUrl = rootPath;
+                currentUrl = rootPath + dir + "/";
                 currentDirPath = "";
                 moveupDirPath = "";
             }
             else
             {
                 currentPath = folder + path;
-                currentUrl = rootPath + path;
+                currentUrl = rootPath + dir + "/" + path;
                 currentDirPath = path;
                 moveupDirPath = Regex.Replace(currentDirPath, @"(.*?)[^\/]+\/$", "$1");
             }
