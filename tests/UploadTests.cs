@@ -33,7 +33,7 @@ namespace Tests
             }
         }
 
-        public static MultipartFormDataContent Form(params (string name, string type, byte[] data)[] files)
+        private static MultipartFormDataContent Form(params (string name, string type, byte[] data)[] files)
         {
             var form = new MultipartFormDataContent();
             foreach (var file in files)
@@ -45,13 +45,13 @@ namespace Tests
             return form;
         }
 
-        public async Task<JsonElement> PostAsync(string url, HttpContent content)
+        private async Task<JsonElement> PostAsync(string url, HttpContent content)
         {
             var response = await app.Client.PostAsync(url, content);
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }
 
-        public string PathOf(string url)
+        private string PathOf(string url)
         {
             return app.WebRoot + url;
         }
