@@ -8,6 +8,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using ImageMagick;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.Primitives;
 using PELVAVIO.NetCore.Mvc.Extensions.Upload;
 using Xunit;
 
@@ -103,6 +105,8 @@ namespace Tests
             var refused = (await PostAsync("/Upload/Post?ext=image", Form(("a.txt", "text/plain", text)))).GetProperty("content")[0];
             Assert.Equal(1, refused.GetProperty("err").GetInt32());
             Assert.Equal("文件格式不被支持", refused.GetProperty("errMessage").GetString());
+            var misnamed = (await PostAsync("/Upload/Post?ext=pdf", Form(("report.html", "application/pdf", text)))).GetProperty("content")[0];
+            Assert.Equal("文件格式不被支持", misnamed.GetProperty("errMessage").GetString());
 
             var tooLarge = (await PostAsync("/Upload/Post?ext=all&maxSize=1&root=/UploadFiles/size/",
                 Form(("big.bin", "application/octet-stream", new byte[1024 * 1024 + 1])))).GetProperty("content")[0];
@@ -188,6 +192,33 @@ namespace Tests
                     .SaveAsync(new UploaderOptions(UploaderOptions.ExtMode.all) { rootPath = root });
                 Assert.Equal(0, text.Err);
                 Assert.Equal("hello", File.ReadAllText(root + text.Url));
+
+                var misnamed = await new Uploader(FormFile("report.html", "application/pdf", Encoding.UTF8.GetBytes("hello")))
+                    .SaveAsync(new UploaderOptions(UploaderOptions.ExtMode.pdf) { rootPath = root });
+                Assert.Equal("文件格式不被支持", misnamed.ErrMessage);
+
+                // 保留原文件名时只取其文件名部分; 物理根路径为空时地址即完整路径
+                var section = new MultipartSection
+                {
+                    Headers = new Dictionary<string, StringValues>
+                    {
+                        ["Content-Disposition"] = "form-data; name=\"f\"; filename=\"docs/readme.txt\"",
+                        ["Content-Type"] = "text/plain"
+                    },
+                    Body = new MemoryStream(Encoding.UTF8.GetBytes("hello"))
+                };
+                foreach (var uploader in new[] { new Uploader(FormFile("docs/readme.txt", "text/plain", Encoding.UTF8.GetBytes("hello"))), new Uploader(section) })
+                {
+                    var named = await uploader.SaveAsync(new UploaderOptions(UploaderOptions.ExtMode.all)
+                    {
+                        rootPath = "",
+                        dirPath = root + "/",
+                        fileNameMode = UploaderOptions.FileNameMode.None
+                    });
+                    Assert.Equal(0, named.Err);
+                    Assert.EndsWith("/readme.txt", named.Url);
+                    Assert.Equal("hello", File.ReadAllText(named.Url));
+                }
             }
             finally
             {

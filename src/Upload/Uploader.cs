@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Hosting;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Razor.TagHelpers;
 using Microsoft.Extensions.FileProviders;
 
@@ -105,6 +106,15 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <returns></returns>
         private bool VerifyFileExt(IFormFile file)
         {
+            //文件以客户端文件名的扩展名保存, 扩展名也须属于允许的类型
+            string fileName = GetFileName(file);
+            if (!Opts.exts.Contains("*" + Path.GetExtension(fileName).ToLower())
+                && !(new FileExtensionContentTypeProvider().TryGetContentType(fileName, out string extType)
+                    && Opts.exts.Any(ext => ext == extType || new Regex(ext).IsMatch(extType))))
+            {
+                return false;
+            }
+
             if (Opts.exts.Contains(file.ContentType))
             {
                 return true;
@@ -139,7 +149,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         private string GetFileName(IFormFile file)
         {
             var fileExt = Path.GetExtension(file.FileName);
-            var filename = file.FileName;
+            var filename = Path.GetFileName(file.FileName);
             if (string.IsNullOrEmpty(fileExt) || fileExt.Length < 3)
             {
                 fileExt = ".jpg";
@@ -199,8 +209,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                     {
                         await File.CopyToAsync(fs);
                         result.Err = 0;
-                        result.Url = filePath
-                            .Replace(Opts.rootPath, "")
+                        result.Url = (string.IsNullOrEmpty(Opts.rootPath) ? filePath : filePath.Replace(Opts.rootPath, ""))
                             .Replace("\\", "/");
                     }
                     return result;
@@ -218,8 +227,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         image.Write(filePath);
 
                         result.Err = 0;
-                        result.Url = filePath
-                            .Replace(Opts.rootPath, "")
+                        result.Url = (string.IsNullOrEmpty(Opts.rootPath) ? filePath : filePath.Replace(Opts.rootPath, ""))
                             .Replace("\\", "/");
 
                         //缩略图需另存
@@ -229,8 +237,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                             var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
                             image.Write(thumbFileName);
 
-                            result.ThumbUrl = thumbFileName
-                                .Replace(Opts.rootPath, "")
+                            result.ThumbUrl = (string.IsNullOrEmpty(Opts.rootPath) ? thumbFileName : thumbFileName.Replace(Opts.rootPath, ""))
                                 .Replace("\\", "/");
                         }
                     }
@@ -264,6 +271,15 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <returns></returns>
         private bool VerifyFileExt(MultipartSection section)
         {
+            //文件以客户端文件名的扩展名保存, 扩展名也须属于允许的类型
+            string fileName = GetFileName(section);
+            if (!Opts.exts.Contains("*" + Path.GetExtension(fileName).ToLower())
+                && !(new FileExtensionContentTypeProvider().TryGetContentType(fileName, out string extType)
+                    && Opts.exts.Any(ext => ext == extType || new Regex(ext).IsMatch(extType))))
+            {
+                return false;
+            }
+
             if (Opts.exts.Contains(section.ContentType))
             {
                 return true;
@@ -297,7 +313,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <returns></returns>
         private string GetFileName(MultipartSection section)
         {
-            string originalFileName = sectionContentDisposition.FileName.Replace("\"", "");
+            string originalFileName = Path.GetFileName(sectionContentDisposition.FileName.Replace("\"", ""));
             string ext = System.IO.Path.GetExtension(originalFileName);
             if (string.IsNullOrEmpty(ext) || ext.Length < 3)
             {
@@ -371,8 +387,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         }
 
                         result.Err = 0;
-                        result.Url = filePath
-                            .Replace(Opts.rootPath, "")
+                        result.Url = (string.IsNullOrEmpty(Opts.rootPath) ? filePath : filePath.Replace(Opts.rootPath, ""))
                             .Replace("\\", "/");
                     }
                     return result;
@@ -409,8 +424,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         image.Write(filePath);
 
                         result.Err = 0;
-                        result.Url = filePath
-                            .Replace(Opts.rootPath, "")
+                        result.Url = (string.IsNullOrEmpty(Opts.rootPath) ? filePath : filePath.Replace(Opts.rootPath, ""))
                             .Replace("\\", "/");
 
                         //缩略图需另存
@@ -430,8 +444,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                             var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
                             image.Write(thumbFileName);
 
-                            result.ThumbUrl = thumbFileName
-                                .Replace(Opts.rootPath, "")
+                            result.ThumbUrl = (string.IsNullOrEmpty(Opts.rootPath) ? thumbFileName : thumbFileName.Replace(Opts.rootPath, ""))
                                 .Replace("\\", "/");
                         }
                     }
