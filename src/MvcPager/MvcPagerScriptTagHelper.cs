@@ -34,7 +34,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.MvcPager
                 }
                 else
                 {
-                    var jsStream = js_fileinfo.CreateReadStream();
+                    using var jsStream = js_fileinfo.CreateReadStream();
                     // The script is inlined as a base64 data URI, so no static file route is
                     // needed.
                     output.Attributes.SetAttribute("src", "data:application/javascript;base64," + jsStream.ToBase64String());

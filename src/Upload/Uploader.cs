@@ -201,7 +201,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 {
                     Directory.CreateDirectory(folder);
                 }
-                string filePath = GetFileFolderName() + GetFileName(File);
+                string filePath = folder + GetFileName(File);
 
                 if (!new Regex("image/*").IsMatch(File.ContentType))
                 {
@@ -234,7 +234,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                         if (Opts.enabledThumb && Opts.thumbSize.Width < image.Width && Opts.thumbSize.Height < image.Height)
                         {
                             image.Resize((uint)Opts.thumbSize.Width, (uint)Opts.thumbSize.Height);
-                            var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
+                            var thumbFileName = folder + GetThumbFileName(filePath);
                             image.Write(thumbFileName);
 
                             result.ThumbUrl = (string.IsNullOrEmpty(Opts.rootPath) ? thumbFileName : thumbFileName.Replace(Opts.rootPath, ""))
@@ -441,7 +441,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                                 image.Resize((uint)Opts.thumbSize.Width, (uint)Opts.thumbSize.Height);
                             }
 
-                            var thumbFileName = GetFileFolderName() + GetThumbFileName(filePath);
+                            var thumbFileName = folder + GetThumbFileName(filePath);
                             image.Write(thumbFileName);
 
                             result.ThumbUrl = (string.IsNullOrEmpty(Opts.rootPath) ? thumbFileName : thumbFileName.Replace(Opts.rootPath, ""))

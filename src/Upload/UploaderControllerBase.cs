@@ -362,8 +362,8 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 hash["is_dir"] = false;
                 hash["has_file"] = false;
                 hash["filesize"] = file_info.Length.ToString();
-                hash["is_photo"] = (Array.IndexOf(fileTypes.Split(','), file_info.Extension.Substring(1).ToLower()) >= 0);
-                hash["filetype"] = file_info.Extension.Substring(1);
+                hash["is_photo"] = (Array.IndexOf(fileTypes.Split(','), file_info.Extension.TrimStart('.').ToLower()) >= 0);
+                hash["filetype"] = file_info.Extension.TrimStart('.');
                 hash["filename"] = file_info.Name;
                 hash["datetime"] = file_info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
                 dirFileList.Add(hash);

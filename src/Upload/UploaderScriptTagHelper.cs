@@ -49,7 +49,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                     output.Attributes.SetAttribute("src", "");
                     return;
                 }
-                Stream gifInStream = gifFileInfo.CreateReadStream();
+                using Stream gifInStream = gifFileInfo.CreateReadStream();
 
                 output.Attributes.SetAttribute("src", "data:application/javascript;base64," + gifInStream.ToBase64String());
             }
