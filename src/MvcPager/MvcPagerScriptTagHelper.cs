@@ -23,21 +23,21 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.MvcPager
             }
             else
             {
-                var pager_file_provider = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
+                var fileProvider = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
                 // Embedded resource names use dots in place of path separators.
-                var js_file = "wwwroot.pelvavio.js.MvcPager.min.js";
-                var js_fileinfo = pager_file_provider.GetFileInfo(js_file);
-                if (js_fileinfo == null || !js_fileinfo.Exists)
+                var fileName = "wwwroot.pelvavio.js.MvcPager.min.js";
+                var fileInfo = fileProvider.GetFileInfo(fileName);
+                if (fileInfo == null || !fileInfo.Exists)
                 {
                     // A missing resource gives an empty src rather than an exception.
                     output.Attributes.SetAttribute("src", "");
                 }
                 else
                 {
-                    using var jsStream = js_fileinfo.CreateReadStream();
+                    using var stream = fileInfo.CreateReadStream();
                     // The script is inlined as a base64 data URI, so no static file route is
                     // needed.
-                    output.Attributes.SetAttribute("src", "data:application/javascript;base64," + jsStream.ToBase64String());
+                    output.Attributes.SetAttribute("src", "data:application/javascript;base64," + stream.ToBase64String());
                 }
             }
         }

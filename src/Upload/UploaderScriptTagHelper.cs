@@ -39,19 +39,19 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             }
             else
             {
-                var file = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
+                var fileProvider = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
 
                 string fileName = ScriptDebug ? "wwwroot.pelvavio.js.jquery.uploader.js" : "wwwroot.pelvavio.js.jquery.uploader.min.js";
-                var gifFileInfo = file.GetFileInfo(fileName);
+                var fileInfo = fileProvider.GetFileInfo(fileName);
 
-                if (gifFileInfo == null || !gifFileInfo.Exists)
+                if (fileInfo == null || !fileInfo.Exists)
                 {
                     output.Attributes.SetAttribute("src", "");
                     return;
                 }
-                using Stream gifInStream = gifFileInfo.CreateReadStream();
+                using Stream stream = fileInfo.CreateReadStream();
 
-                output.Attributes.SetAttribute("src", "data:application/javascript;base64," + gifInStream.ToBase64String());
+                output.Attributes.SetAttribute("src", "data:application/javascript;base64," + stream.ToBase64String());
             }
         }
     }
