@@ -27,9 +27,9 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
 
             //图片尺寸与画布比例
             var widthRatio = (double)this.Width / size.Width;
-            var hightRatio = (double)this.Height / size.Height;
+            var heightRatio = (double)this.Height / size.Height;
 
-            if (widthRatio >= hightRatio)
+            if (widthRatio >= heightRatio)
             {
                 ret.Width = this.Width * size.Height / this.Height;
             }

@@ -31,10 +31,10 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <summary>
         /// 构造函数
         /// </summary>
-        /// <param name="files"></param>
-        public Uploader(IFormFile files)
+        /// <param name="file"></param>
+        public Uploader(IFormFile file)
         {
-            File = files;
+            File = file;
             section = null;
             sectionContentDisposition = null;
             engine = Engine.IFormFile;
@@ -259,8 +259,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         public Uploader(MultipartSection section)
         {
             this.section = section;
-            ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out ContentDispositionHeaderValue disposition);
-            sectionContentDisposition = disposition;
+            ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out sectionContentDisposition);
             engine = Engine.MultipartSection;
         }
 
@@ -314,7 +313,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         private string GetFileName(MultipartSection section)
         {
             string originalFileName = Path.GetFileName(sectionContentDisposition.FileName.Replace("\"", ""));
-            string ext = System.IO.Path.GetExtension(originalFileName);
+            string ext = Path.GetExtension(originalFileName);
             if (string.IsNullOrEmpty(ext) || ext.Length < 3)
             {
                 ext = ".jpg";
@@ -343,8 +342,8 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             Opts = opts;
 
             var regex = new Regex(@"(?<=(filename=""))[.\s\S]*?(?=(""))", RegexOptions.Multiline | RegexOptions.Singleline);
-            var matchRsult = regex.Match(section.ContentDisposition);
-            var originalFileName = matchRsult.Value;
+            var matchResult = regex.Match(section.ContentDisposition);
+            var originalFileName = matchResult.Value;
 
             var result = new UploadResult
             {
