@@ -147,7 +147,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             {
                 Err = 0,
                 ErrMessage = "",
-                TotalCount = uploadResults .Count,
+                TotalCount = uploadResults.Count,
                 Content = uploadResults
             });
         }
@@ -344,28 +344,28 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             result["file_list"] = dirFileList;
             for (int i = 0; i < dirNames.Length; i++)
             {
-                DirectoryInfo dir_info = new DirectoryInfo(dirNames[i]);
+                DirectoryInfo dirInfo = new DirectoryInfo(dirNames[i]);
                 Hashtable hash = new Hashtable();
                 hash["is_dir"] = true;
-                hash["has_file"] = (dir_info.GetFileSystemInfos().Length > 0);
+                hash["has_file"] = (dirInfo.GetFileSystemInfos().Length > 0);
                 hash["filesize"] = 0;
                 hash["is_photo"] = false;
                 hash["filetype"] = "";
-                hash["filename"] = dir_info.Name;
-                hash["datetime"] = dir_info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
+                hash["filename"] = dirInfo.Name;
+                hash["datetime"] = dirInfo.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
                 dirFileList.Add(hash);
             }
             for (int i = 0; i < fileNames.Length; i++)
             {
-                FileInfo file_info = new FileInfo(fileNames[i]);
+                FileInfo fileInfo = new FileInfo(fileNames[i]);
                 Hashtable hash = new Hashtable();
                 hash["is_dir"] = false;
                 hash["has_file"] = false;
-                hash["filesize"] = file_info.Length.ToString();
-                hash["is_photo"] = (Array.IndexOf(fileTypes.Split(','), file_info.Extension.TrimStart('.').ToLower()) >= 0);
-                hash["filetype"] = file_info.Extension.TrimStart('.');
-                hash["filename"] = file_info.Name;
-                hash["datetime"] = file_info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
+                hash["filesize"] = fileInfo.Length.ToString();
+                hash["is_photo"] = (Array.IndexOf(fileTypes.Split(','), fileInfo.Extension.TrimStart('.').ToLower()) >= 0);
+                hash["filetype"] = fileInfo.Extension.TrimStart('.');
+                hash["filename"] = fileInfo.Name;
+                hash["datetime"] = fileInfo.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
                 dirFileList.Add(hash);
             }
 
@@ -392,9 +392,9 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 {
                     return 1;
                 }
-                FileInfo info_x = new FileInfo(x.ToString());
-                FileInfo info_y = new FileInfo(y.ToString());
-                return info_x.FullName.CompareTo(info_y.FullName);
+                FileInfo infoX = new FileInfo(x.ToString());
+                FileInfo infoY = new FileInfo(y.ToString());
+                return infoX.FullName.CompareTo(infoY.FullName);
             }
         }
 
@@ -418,9 +418,9 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 {
                     return 1;
                 }
-                FileInfo info_x = new FileInfo(x.ToString());
-                FileInfo info_y = new FileInfo(y.ToString());
-                return info_x.Length.CompareTo(info_y.Length);
+                FileInfo infoX = new FileInfo(x.ToString());
+                FileInfo infoY = new FileInfo(y.ToString());
+                return infoX.Length.CompareTo(infoY.Length);
             }
         }
 
@@ -444,9 +444,9 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 {
                     return 1;
                 }
-                FileInfo info_x = new FileInfo(x.ToString());
-                FileInfo info_y = new FileInfo(y.ToString());
-                return info_x.Extension.CompareTo(info_y.Extension);
+                FileInfo infoX = new FileInfo(x.ToString());
+                FileInfo infoY = new FileInfo(y.ToString());
+                return infoX.Extension.CompareTo(infoY.Extension);
             }
         }
 
@@ -470,9 +470,9 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
                 {
                     return 1;
                 }
-                FileInfo info_x = new FileInfo(x.ToString());
-                FileInfo info_y = new FileInfo(y.ToString());
-                return info_x.CreationTime.CompareTo(info_y.CreationTime);
+                FileInfo infoX = new FileInfo(x.ToString());
+                FileInfo infoY = new FileInfo(y.ToString());
+                return infoX.CreationTime.CompareTo(infoY.CreationTime);
             }
         }
     }
