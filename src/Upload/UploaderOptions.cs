@@ -113,7 +113,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <summary>
         /// 文件类型
         /// </summary>
-        public UploaderOptions.ExtMode extMode { get; set; } = UploaderOptions.ExtMode.image;
+        public ExtMode extMode { get; set; } = ExtMode.image;
 
         /// <summary>
         /// 文件类型列表
@@ -138,13 +138,13 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <summary>
         /// 文件夹名称模式
         /// </summary>
-        public UploaderOptions.FolderNameMode folderNameMode { get; set; } = UploaderOptions.FolderNameMode.DateString;
+        public FolderNameMode folderNameMode { get; set; } = FolderNameMode.DateString;
 
 
         /// <summary>
         /// 文件名保存模式
         /// </summary>
-        public UploaderOptions.FileNameMode fileNameMode { get; set; } = UploaderOptions.FileNameMode.GUID;
+        public FileNameMode fileNameMode { get; set; } = FileNameMode.GUID;
 
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <summary>
         /// 水印位置
         /// </summary>
-        public UploaderOptions.MarkPosition markPosition { get; set; } = UploaderOptions.MarkPosition.RB;
+        public MarkPosition markPosition { get; set; } = MarkPosition.RB;
         /// <summary>
         /// 缩略图名称后缀
         /// </summary>
@@ -181,7 +181,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <summary>
         /// 数组初始化
         /// </summary>
-        public UploaderOptions(UploaderOptions.ExtMode ext = UploaderOptions.ExtMode.image)
+        public UploaderOptions(ExtMode ext = ExtMode.image)
         {
             extTable.Add("all", new string[] { "*/*" });
             extTable.Add("image", new string[] { "image/*" });
@@ -227,7 +227,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <returns></returns>
         public UploaderOptions AddExt(string ext)
         {
-            List<string> s = exts.ToList<string>();
+            List<string> s = exts.ToList();
             s.Add(ext);
             exts = s.ToArray();
             return this;
@@ -240,7 +240,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// <returns></returns>
         public UploaderOptions AddExt(string[] exts)
         {
-            List<string> s = this.exts.ToList<string>();
+            List<string> s = this.exts.ToList();
             s.AddRange(exts);
             this.exts = s.ToArray();
             return this;
@@ -251,7 +251,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         /// </summary>
         /// <param name="ext"></param>
         /// <returns></returns>
-        public UploaderOptions ChangeExt(UploaderOptions.ExtMode ext)
+        public UploaderOptions ChangeExt(ExtMode ext)
         {
             extMode = ext;
             SetExts();
