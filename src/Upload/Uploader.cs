@@ -107,10 +107,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         private bool VerifyFileExt(IFormFile file)
         {
             //文件以客户端文件名的扩展名保存, 扩展名也须属于允许的类型
-            string fileName = GetFileName(file);
-            if (!Opts.exts.Contains("*" + Path.GetExtension(fileName).ToLower())
-                && !(new FileExtensionContentTypeProvider().TryGetContentType(fileName, out string extType)
-                    && Opts.exts.Any(ext => ext == extType || new Regex(ext).IsMatch(extType))))
+            if (!VerifyFileNameExt(GetFileName(file)))
             {
                 return false;
             }
@@ -129,6 +126,18 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
             }
             
             return false;
+        }
+
+        /// <summary>
+        /// 验证文件名的扩展名是否属于允许的类型
+        /// </summary>
+        /// <param name="fileName"></param>
+        /// <returns></returns>
+        private bool VerifyFileNameExt(string fileName)
+        {
+            return Opts.exts.Contains("*" + Path.GetExtension(fileName).ToLower())
+                || (new FileExtensionContentTypeProvider().TryGetContentType(fileName, out string extType)
+                    && Opts.exts.Any(ext => ext == extType || new Regex(ext).IsMatch(extType)));
         }
 
         /// <summary>
@@ -271,10 +280,7 @@ namespace PELVAVIO.NetCore.Mvc.Extensions.Upload
         private bool VerifyFileExt(MultipartSection section)
         {
             //文件以客户端文件名的扩展名保存, 扩展名也须属于允许的类型
-            string fileName = GetFileName(section);
-            if (!Opts.exts.Contains("*" + Path.GetExtension(fileName).ToLower())
-                && !(new FileExtensionContentTypeProvider().TryGetContentType(fileName, out string extType)
-                    && Opts.exts.Any(ext => ext == extType || new Regex(ext).IsMatch(extType))))
+            if (!VerifyFileNameExt(GetFileName(section)))
             {
                 return false;
             }
